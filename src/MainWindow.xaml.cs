@@ -116,8 +116,8 @@ public partial class MainWindow : Window
     {
         _registered = registered;
         RegistrationStatusTextBlock.Text = registered ? "登録成功" : "未登録";
-        StatusProps.SetState(RegistrationStatusLamp, registered ? StatusState.Active : StatusState.Idle);
-        StatusProps.SetState(RegistrationStatusTextBlock, registered ? StatusState.Active : StatusState.Idle);
+        StatusProps.SetState(RegistrationStatusLamp, registered ? StatusState.Ok : StatusState.Idle);
+        StatusProps.SetState(RegistrationStatusTextBlock, registered ? StatusState.Ok : StatusState.Idle);
         UpdateButtonStates();
     }
 
