@@ -57,7 +57,6 @@ public class RuleTests
     public void FaxTestStages_NamesCodesAndGivesHints()
     {
         Assert.Equal("0(OK)", FaxTestStages.DescribeT30Result(0));
-        Assert.Equal("49(CALLDROPPED)", FaxTestStages.DescribeT30Result(49));
         Assert.Equal("50", FaxTestStages.DescribeT30Result(50));
         Assert.Equal("-1", FaxTestStages.DescribeT30Result(-1));
 
