@@ -70,7 +70,6 @@ internal sealed class SipServer : IDisposable
             case "ACK": Ack(msg); break;
             case "BYE": Bye(msg, source); break;
             case "CANCEL": Cancel(msg, source); break;
-            case "OPTIONS": Reply(msg, source, 200, NewTag()); break;
             default: Reply(msg, source, 501, NewTag()); break;
         }
     }

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace SIPSorcery.SIP;
 
 /// <summary>SIPのメソッド。</summary>
-public enum SIPMethodsEnum { UNKNOWN, REGISTER, INVITE, ACK, BYE, CANCEL, OPTIONS }
+public enum SIPMethodsEnum { UNKNOWN, REGISTER, INVITE, ACK, BYE, CANCEL }
 
 /// <summary>SIP応答のステータスコード(このスタックが扱うもの)。</summary>
 public enum SIPResponseStatusCodesEnum

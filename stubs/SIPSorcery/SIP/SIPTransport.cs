@@ -200,7 +200,6 @@ public sealed class SIPTransport
         if (message is not SIPRequest req || req.Header.Vias.Vias.Count == 0) return;
         if (req.Method != SIPMethodsEnum.ACK && _sentResponses.TryGetValue(ServerKey(req), out var sent)) Write(sent, remote);
         else if (_dialogs.TryGetValue(req.Header.CallId, out var handler)) handler(req, remote);
-        else if (req.Method == SIPMethodsEnum.OPTIONS) SendResponse(req, remote, 200, "OK");
         else if (req.Method == SIPMethodsEnum.ACK) return;
         // This stack takes no calls or other requests of its own.
         else if (req.Header.ToTag != null) SendResponse(req, remote, 481, "Call/Transaction Does Not Exist");

@@ -203,7 +203,7 @@ public sealed class SIPUserAgent(SIPTransport transport, SIPEndPoint outboundPro
         if (req.Method == SIPMethodsEnum.ACK) return;
         var (code, reason) = req.Method switch
         {
-            SIPMethodsEnum.BYE or SIPMethodsEnum.OPTIONS => (200, "OK"),
+            SIPMethodsEnum.BYE => (200, "OK"),
             SIPMethodsEnum.INVITE => (488, "Not Acceptable Here"),   // no re-INVITEs
             _ => (501, "Not Implemented"),
         };
