@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Threading.Tasks;
 using SIPSorcery.Media;
 using SIPSorcery.SIP;
@@ -87,9 +88,10 @@ public sealed class FaxCallAgent : IDisposable
     /// </summary>
     private string BuildDialString(string destination)
     {
-        // Example: prefix "0" and destination "03-1234-5678" give "00312345678". Hyphens, spaces,
-        // '+' and '*' are dropped.
-        var asciiDigits = new string(destination.Where(c => char.IsDigit(c) || c == '#').ToArray());
+        // Example: prefix "0" and destination "03-1234-5678" give "00312345678". Full-width digits
+        // and '＃' become ASCII first; hyphens, spaces, '+', '*' and other digits are dropped.
+        var asciiDigits = new string(destination.Normalize(NormalizationForm.FormKC)
+            .Where(c => char.IsAsciiDigit(c) || c == '#').ToArray());
         return _outsideLineDialPrefix + asciiDigits;
     }
 

@@ -158,7 +158,8 @@ public sealed class BruJobTests : IDisposable
         first.Hangup();
         await Task.Delay(500);
         Assert.False(first.IsCallActive);
-        Assert.True(await second.PlaceCallAsync(LineNumber, secondBridge, secondBridge));
+        // Full-width digits and hyphens, as a user may type the number.
+        Assert.True(await second.PlaceCallAsync("０３－１２３４－５６７８", secondBridge, secondBridge));
         second.Hangup();
     }
 
