@@ -76,6 +76,11 @@ namespace HikariDenwaFaxTester
         /// null, so a second start call in that window is ignored.
         /// </summary>
         private volatile bool _toneStarting;
+        /// <summary>
+        /// Counts StopTone calls, so a stop (or Dispose) made while StartToneAsync awaits the
+        /// speaker start keeps the tone thread from starting afterwards.
+        /// </summary>
+        private int _toneStopCount;
 
         /// <summary>
         /// Serializes every use of _handle. faxsend_rx runs on the RTP receive path and faxsend_tx
@@ -265,6 +270,7 @@ namespace HikariDenwaFaxTester
             if (_disposed || _toneThread != null || _toneStarting)
                 return;
             _toneStarting = true;
+            int stopCount = Volatile.Read(ref _toneStopCount);
 
             try
             {
@@ -276,6 +282,8 @@ namespace HikariDenwaFaxTester
                 catch
                 {
                 }
+                if (_disposed || Volatile.Read(ref _toneStopCount) != stopCount)
+                    return;
                 _toneCts = new CancellationTokenSource();
                 _toneThread = new Thread(() => RunToneLoop(cycleSamples, _toneCts.Token))
                 {
@@ -292,6 +300,7 @@ namespace HikariDenwaFaxTester
 
         private void StopTone()
         {
+            Interlocked.Increment(ref _toneStopCount);
             _toneCts?.Cancel();
             // Waits at most 200 ms. The fields are cleared either way, which allows a new start.
             _toneThread?.Join(TimeSpan.FromMilliseconds(200));
