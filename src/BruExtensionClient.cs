@@ -175,7 +175,7 @@ public sealed class BruExtensionClient : IDisposable
             var serverUri = SIPURI.ParseSIPURI($"sip:{config.ExtensionNumber}@{bruAuthority}");
             var contactUri = SIPURI.ParseSIPURI($"sip:{config.ExtensionNumber}@{_localAddress}:{_localPort}");
 
-            _registrationAgent = new SIPRegistrationUserAgent(
+            var agent = _registrationAgent = new SIPRegistrationUserAgent(
                 _sipTransport,
                 null,          // outbound proxy
                 serverUri,     // registrar/要求先URI
@@ -212,6 +212,8 @@ public sealed class BruExtensionClient : IDisposable
             };
             _registrationAgent.RegistrationRemoved += (uri, _) =>
             {
+                // A previous agent's late removal must not report or signal for the current one.
+                if (agent != _registrationAgent) return;
                 // 解除に成功した時点で確実に通知する
                 OnLog?.Invoke($"[REGISTER 解除] {uri}");
                 OnRegistrationStateChanged?.Invoke(false);
