@@ -49,8 +49,8 @@ public partial class MainWindow : Window
 
         Closed += (_, _) =>
         {
-            // Set before disposing so that continuations still awaiting firewall inspection see
-            // the window is gone and stop.
+            // Set before disposing so that continuations still awaiting firewall inspection or
+            // provisioning see the window is gone and stop.
             _closed = true;
             _callAgent?.Dispose();
             _registrationClient?.Dispose();
@@ -369,6 +369,13 @@ public partial class MainWindow : Window
                 return;
             }
 
+            if (_closed)
+            {
+                // The window closed during provisioning, and the Closed handler has already run.
+                newClient.Dispose();
+                return;
+            }
+
             FaxCallAgent newAgent = new(newClient.Transport, sessionConfig, newClient.LocalAddress);
             // Client and agent events are marshalled to the UI thread. The time is captured before
             // dispatch so the log shows when the event happened, not when the UI got to it.
@@ -392,8 +399,9 @@ public partial class MainWindow : Window
             };
 
             // Shared state is committed only after provisioning succeeded. StartRegistration then
-            // reads _config, which now carries the new host, extension and password.
+            // reads _config, which now carries the new host, port, extension and password.
             _config.BruHost = sessionConfig.BruHost;
+            _config.BruSipPort = sessionConfig.BruSipPort;
             _config.ExtensionNumber = sessionConfig.ExtensionNumber;
             _config.DigestPassword = sessionConfig.DigestPassword;
             _registrationClient = newClient;
